@@ -1,0 +1,93 @@
+using UnityEngine;
+
+[ExecuteInEditMode]
+public class VehicleCaster : MonoBehaviour
+{
+    private Transform m_root;
+    [SerializeField]
+	public float m_maxSlop =45.0f;
+	private Vector3 m_lastNormal = Vector3.up;
+
+    void Start()
+    {
+        m_root = transform;
+    }
+
+    /// <summary>
+    /// NameToLayer returns -1 for an unknown layer name. In C#, 1 &lt;&lt; -1 shifts by 31 and sets
+    /// bit 31.
+    /// </summary>
+    static int GetLayerMask(params string[] layers)
+    {
+        int mask = 0;
+        for (int i = 0; i < layers.Length; i++)
+        {
+            mask |= 1 << LayerMask.NameToLayer(layers[i]);
+        }
+        return mask;
+    }
+
+    /// <summary>
+    /// Built once when the class is first used, so both layers must already be defined by then.
+    /// </summary>
+    public static readonly int TerrainPath_Mask = GetLayerMask("Terrain","TerrainMesh");
+
+    static bool GetHeightOnTerrain(float aX, float aZ, ref float aHeight)
+    {
+        Vector3 normal;
+        return GetHeightOnTerrain(aX, aZ, ref aHeight,out normal);
+    }
+
+    /// <summary>
+    /// Casts down from y = 200 for 1000 units, so only ground between 200 and -800 is found. A hit
+    /// returns the surface height + 0.02. A miss lowers aHeight by 100 and reports an up normal.
+    /// </summary>
+    static bool GetHeightOnTerrain(float aX, float aZ, ref float aHeight,out Vector3 normal)
+    {
+        Ray ray;
+        ray = new Ray();
+        ray.origin = new Vector3(aX, 200f, aZ);
+        ray.direction = Vector3.down;
+        RaycastHit hit;
+        LayerMask mask = TerrainPath_Mask;
+        Physics.Raycast(ray, out hit, 1000f, mask);
+        if (hit.collider != null)
+        {
+            normal = hit.normal;
+            aHeight = hit.point.y + 0.02f;
+            return true;
+        }
+
+        aHeight -= 100.0f;
+		normal = Vector3.up;
+        return false;
+    }
+
+    public void LateUpdate()
+    {
+        Vector3 pos = m_root.position;
+		Vector3 normal;
+		// pos.y is updated in place through the ref argument.
+		bool valid = GetHeightOnTerrain(pos.x, pos.z, ref pos.y,out normal);
+        if (valid)
+        {
+			// Surfaces steeper than m_maxSlop degrees leave position and rotation unchanged this
+			// frame. For 45°, maxcos ≈ 0.707. A value of 0 or less turns the check off.
+			if (m_maxSlop > 0.0f) {
+				float maxcos = Mathf.Cos(m_maxSlop * Mathf.Deg2Rad);
+				float curcos = Vector3.Dot(Vector3.up,normal);
+				if (curcos < maxcos) {
+					return;
+				}
+			}
+
+			// Moves 20% of the way toward the surface normal each frame, so the tilt eases in at a
+			// rate that depends on frame rate.
+			normal = Vector3.Lerp(this.transform.up,normal,0.2f);
+			this.transform.rotation = Quaternion.FromToRotation(this.transform.up,normal)*this.transform.rotation;
+
+            // Position is written only on a hit, so the -100 from a miss never moves the vehicle.
+            m_root.position = pos;
+        }
+    }
+}
