@@ -81,5 +81,87 @@ public partial class RenderSettingsSavedData : MonoBehaviour
 
     public void Save()
     {
+        ambientEquatorColor = RenderSettings.ambientEquatorColor;
+        ambientGroundColor = RenderSettings.ambientGroundColor;
+        ambientIntensity = RenderSettings.ambientIntensity;
+        ambientLight = RenderSettings.ambientLight;
+        ambientMode = RenderSettings.ambientMode;
+        ambientProbe = ToSHL2(RenderSettings.ambientProbe);
+        ambientSkyColor = RenderSettings.ambientSkyColor;
+        customReflection = RenderSettings.customReflection;
+        defaultReflectionMode = RenderSettings.defaultReflectionMode;
+        defaultReflectionResolution = RenderSettings.defaultReflectionResolution;
+        flareFadeSpeed = RenderSettings.flareFadeSpeed;
+        flareStrength = RenderSettings.flareStrength;
+        fog = RenderSettings.fog;
+        fogColor = RenderSettings.fogColor;
+        fogDensity = RenderSettings.fogDensity;
+        fogEndDistance = RenderSettings.fogEndDistance;
+        fogMode = RenderSettings.fogMode;
+        fogStartDistance = RenderSettings.fogStartDistance;
+        haloStrength = RenderSettings.haloStrength;
+        reflectionBounces = RenderSettings.reflectionBounces;
+        reflectionIntensity = RenderSettings.reflectionIntensity;
+        skybox = RenderSettings.skybox;
+        sun = RenderSettings.sun;
+        valid = true;
+    }
+
+    /// <summary>
+    /// Puts the saved values back into RenderSettings; data never saved leaves them alone.
+    /// </summary>
+    public void Load()
+    {
+        if (!valid)
+        {
+            return;
+        }
+        RenderSettings.ambientEquatorColor = ambientEquatorColor;
+        RenderSettings.ambientGroundColor = ambientGroundColor;
+        RenderSettings.ambientIntensity = ambientIntensity;
+        RenderSettings.ambientLight = ambientLight;
+        RenderSettings.ambientMode = ambientMode;
+        RenderSettings.ambientProbe = FromSHL2(ambientProbe);
+        RenderSettings.ambientSkyColor = ambientSkyColor;
+        RenderSettings.customReflection = customReflection;
+        RenderSettings.defaultReflectionMode = defaultReflectionMode;
+        RenderSettings.defaultReflectionResolution = defaultReflectionResolution;
+        RenderSettings.flareFadeSpeed = flareFadeSpeed;
+        RenderSettings.flareStrength = flareStrength;
+        RenderSettings.fog = fog;
+        RenderSettings.fogColor = fogColor;
+        RenderSettings.fogDensity = fogDensity;
+        RenderSettings.fogEndDistance = fogEndDistance;
+        RenderSettings.fogMode = fogMode;
+        RenderSettings.fogStartDistance = fogStartDistance;
+        RenderSettings.haloStrength = haloStrength;
+        RenderSettings.reflectionBounces = reflectionBounces;
+        RenderSettings.reflectionIntensity = reflectionIntensity;
+        RenderSettings.skybox = skybox;
+        RenderSettings.sun = sun;
+    }
+
+    // SHL2 fields in order: shr0..8, shg0..8, shb0..8, i.e. [channel, coefficient].
+    static readonly System.Reflection.FieldInfo[] s_shFields = System.Linq.Enumerable.ToArray(
+        System.Linq.Enumerable.OrderBy(typeof(SHL2).GetFields(), f => f.MetadataToken));
+
+    static SHL2 ToSHL2(SphericalHarmonicsL2 sh)
+    {
+        object boxed = new SHL2();
+        for (int i = 0; i < 27; i++)
+        {
+            s_shFields[i].SetValue(boxed, sh[i / 9, i % 9]);
+        }
+        return (SHL2)boxed;
+    }
+
+    static SphericalHarmonicsL2 FromSHL2(SHL2 data)
+    {
+        var sh = new SphericalHarmonicsL2();
+        for (int i = 0; i < 27; i++)
+        {
+            sh[i / 9, i % 9] = (float)s_shFields[i].GetValue(data);
+        }
+        return sh;
     }
 }

@@ -77,6 +77,7 @@ public class SceneVFXRoot : MonoBehaviour
         bool ret = false;
         m_curLod = lod;
         m_curMaxParticle = 0;
+        var curMaterials = new System.Collections.Generic.HashSet<Material>();
         if (m_lodRoot != null)
         {
             for (int i = 0; i < m_lodRoot.Length; i++)
@@ -108,6 +109,7 @@ public class SceneVFXRoot : MonoBehaviour
                         var main = ps.main;
                         main.maxParticles = FixMaxParticle(m_particleDensity, m_particleSystemsInfo[i].maxParticle, ps.transform);
                         m_curMaxParticle += main.maxParticles;
+                        AddMaterial(curMaterials, ps);
                     }
                     else
                     {
@@ -119,12 +121,39 @@ public class SceneVFXRoot : MonoBehaviour
                 }
             }
         }
+        m_curMaterialNum = curMaterials.Count;
         return ret;
+    }
+
+    // Distinct materials of the systems' renderers.
+    static void AddMaterial(System.Collections.Generic.HashSet<Material> materials, ParticleSystem ps)
+    {
+        var psr = ps.GetComponent<ParticleSystemRenderer>();
+        if (psr != null && psr.sharedMaterial != null)
+        {
+            materials.Add(psr.sharedMaterial);
+        }
     }
 
     //场景初始化时调用
     public void InitStat(int lod = 2)
     {
+        m_maxParticle = 0;
+        var materials = new System.Collections.Generic.HashSet<Material>();
+        if (m_particleSystemsInfo != null)
+        {
+            for (int i = 0; i < m_particleSystemsInfo.Length; i++)
+            {
+                ParticleSystem ps = m_particleSystems[m_particleSystemsInfo[i].psIndex];
+                if (ps != null)
+                {
+                    m_maxParticle = Mathf.Max(m_maxParticle, m_particleSystemsInfo[i].maxParticle);
+                    AddMaterial(materials, ps);
+                }
+            }
+        }
+        m_materialNum = materials.Count;
+        SetLOD(lod);
     }
 
 }

@@ -1,4 +1,5 @@
 using FGDKit.Base;
+using UnityEngine;
 using System;
 using Common;
 using Launcher;

@@ -817,7 +817,7 @@ namespace Raldania.Start
         }
         System.Type _classType = null;
         System.Object _updateInstance = null;
-        public object AssemblyCallFun(string funcName, object[] parameters = null)
+        public object AssemblyCallFun(string funcName, params object[] parameters)
         {
             object ret = null;
             if (_updateInstance != null)

@@ -130,6 +130,7 @@ public class UIUpdateForm : MonoBehaviour
 
         // reg ui callback
         RegUICallback();
+        NetWorkState.onNetWorkChange += NetWorkChange;
     }
 
     // Use this for initialization
@@ -521,6 +522,8 @@ public class UIUpdateForm : MonoBehaviour
 		running =  (bool)GameStart.Instance.AssemblyCallFun("Running",null);
 		if(running){
 			refreshProgress();
+		}else{
+			RefreshPreloadProgress();
 		}
     }
     /// <summary>
@@ -668,7 +671,7 @@ public class UIUpdateForm : MonoBehaviour
     {
 		
 		bool flag = false;
-		GameStart.Instance.AssemblyCallFun("ShowPreloadPregress",null);
+		flag = (bool)GameStart.Instance.AssemblyCallFun("ShowPreloadPregress",null);
 		if(!flag){
 			return;
 		}

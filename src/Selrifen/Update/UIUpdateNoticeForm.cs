@@ -101,6 +101,7 @@ namespace Selrifen.Update
             m_pauseSprite = m_playOrPauseBtn.GetComponent<UISprite>();
 
             UIEventListener.Get(m_floatIconBtn).onClick = (floatIconBtn) => { ShowDownloadInfoPanel(true); };
+            NetWorkState.onNetWorkChange += NetWorkChangeState;
 
             m_init = true;
         }
