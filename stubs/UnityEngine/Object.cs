@@ -39,13 +39,13 @@ public class Object
     internal virtual void DestroyNow() => m_destroyed = true;
     public static void DontDestroyOnLoad(Object target) { }
 
-    public static Object Instantiate(Object original) => Clone(original, null, false);
-    public static Object Instantiate(Object original, Transform parent) => Clone(original, parent, false);
-    public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Clone(original, parent, instantiateInWorldSpace);
-    public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false);
-    public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false);
+    // A GameObject (or a component's) comes with its whole hierarchy; other objects are copied shallowly.
+    public static Object Instantiate(Object original) => Clone(original, null);
+    public static Object Instantiate(Object original, Transform parent) => Clone(original, parent);
+    public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null);
+    public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent);
 
-    static Object Clone(Object original, Transform parent, bool worldStays)
+    static Object Clone(Object original, Transform parent)
     {
         if (IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
         GameObject src = original as GameObject ?? (original as Component)?.gameObject;
@@ -62,13 +62,7 @@ public class Object
         root.m_name = src.m_name + "(Clone)";
         foreach (Component c in comps)
             foreach (FieldInfo f in FieldsOf(c.GetType())) f.SetValue(map[c], Remap(f.GetValue(c), map));
-        if (parent != null)
-        {
-            Vector3 p = src.transform.position;
-            Quaternion r = src.transform.rotation;
-            root.transform.SetParentRaw(parent);
-            if (worldStays) { root.transform.position = p; root.transform.rotation = r; }
-        }
+        if (parent != null) root.transform.SetParentRaw(parent); // keeps the local values
         StandInPlayer.RegisterTree(root);
         if (root.activeInHierarchy) GameObject.SetTreeActive(root, true);
         return (Object)map[original];

@@ -57,7 +57,6 @@ public sealed class AnimationCurve
     public AnimationCurve(params Keyframe[] keys) => this.keys = keys;
     public Keyframe[] keys { get => m_keys.ToArray(); set { m_keys.Clear(); foreach (Keyframe k in value ?? new Keyframe[0]) AddKey(k); } }
     public int length => m_keys.Count;
-    public Keyframe this[int index] => m_keys[index];
     public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
     // Keys stay sorted by time; a second key at the same time is refused (-1), as in Unity.
     public int AddKey(Keyframe key)
@@ -67,15 +66,6 @@ public sealed class AnimationCurve
         else if (m_keys[i].time == key.time) return -1;
         m_keys.Insert(i, key);
         return i;
-    }
-    // Linear between keys (no tangents), clamped at the ends.
-    public float Evaluate(float time)
-    {
-        if (m_keys.Count == 0) return 0f;
-        int i = m_keys.FindIndex(k => k.time >= time);
-        if (i <= 0) return m_keys[i < 0 ? m_keys.Count - 1 : 0].value;
-        Keyframe a = m_keys[i - 1], b = m_keys[i];
-        return Mathf.Lerp(a.value, b.value, (time - a.time) / (b.time - a.time));
     }
 }
 

@@ -87,17 +87,14 @@ public static class Resources
     static Type FindType(string name)
     {
         if (s_types.TryGetValue(name, out Type found) && found != null) return found;
-        for (int pass = 0; pass < 2 && found == null; pass++)
+        Assembly[] asms = LoadReferenced();
+        foreach (Assembly a in asms) found ??= Fits(a.GetType(name));
+        foreach (Assembly a in asms)
         {
-            Assembly[] asms = pass == 0 ? AppDomain.CurrentDomain.GetAssemblies() : LoadReferenced();
-            foreach (Assembly a in asms) found ??= Fits(a.GetType(name));
-            foreach (Assembly a in asms)
-            {
-                if (found != null) break;
-                Type[] types;
-                try { types = a.GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types; }
-                found = Array.Find(types, t => t != null && t.Name == name && Fits(t) != null);
-            }
+            if (found != null) break;
+            Type[] types;
+            try { types = a.GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types; }
+            found = Array.Find(types, t => t != null && t.Name == name && Fits(t) != null);
         }
         return s_types[name] = found;
     }

@@ -26,7 +26,7 @@ public class Transform : Component, IEnumerable
     }
     public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
     public Vector3 lossyScale => m_parent is null ? m_scale : Vector3.Scale(m_scale, m_parent.lossyScale);
-    public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
+    public Vector3 up => rotation * Vector3.up;
     public Vector3 right => rotation * Vector3.right;
     public Vector3 forward => rotation * Vector3.forward;
 
