@@ -28,9 +28,15 @@ public abstract class LaunchTest : PlayerTest
 {
     protected readonly string streaming, cdn, store;
 
-    protected LaunchTest()
+    // A new start of the app: the launcher's singletons begin again.
+    protected static void NewStart()
     {
         typeof(GameStart).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+    }
+
+    protected LaunchTest()
+    {
+        NewStart();
         typeof(UpdateSystem).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         UIMsgBoxForm.GodAction = UIMsgBoxForm.GodActionMode.Disable;
         SelrifenSDKInterface.events.Clear();
@@ -74,11 +80,11 @@ public abstract class LaunchTest : PlayerTest
 
     static XmlElement Node(XmlDocument doc, string name)
     {
-        var node = (XmlElement)doc.DocumentElement.SelectSingleNode(name);
-        if (node == null)
+        XmlElement node = doc.DocumentElement;
+        foreach (var part in name.Split('/'))
         {
-            node = doc.CreateElement(name.Split('/').Last());
-            doc.DocumentElement.AppendChild(node);
+            var child = (XmlElement)node.SelectSingleNode(part) ?? (XmlElement)node.AppendChild(doc.CreateElement(part));
+            node = child;
         }
         return node;
     }
