@@ -99,8 +99,8 @@ public abstract class LaunchTest : PlayerTest
         Edit(Path.Combine(cdn, "RemoteVersion.xml"), doc => Node(doc, node).InnerText = value);
     }
 
-    // A new file of random bytes on the server, listed as a launch file (or as the app package).
-    protected void AddFile(string name, int size, bool app = false)
+    // A new file of random bytes on the server, listed as a launch file, a background file or the app package.
+    protected void AddFile(string name, int size, bool app = false, bool background = false)
     {
         var bytes = new byte[size];
         new System.Random(size).NextBytes(bytes);
@@ -112,6 +112,7 @@ public abstract class LaunchTest : PlayerTest
             file.SetAttribute(app ? "url" : "name", name);
             file.SetAttribute("size", size.ToString());
             file.SetAttribute("md5", Md5(bytes));
+            if (background) file.SetAttribute("background", "true");
             (app ? doc.DocumentElement : Node(doc, "Files")).AppendChild(file);
         });
     }

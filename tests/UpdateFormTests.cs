@@ -53,6 +53,25 @@ public class UpdateFormTests : LaunchTest
     }
 
     [Fact]
+    public void PreloadProgressShowsWhileNoUpdateRuns()
+    {
+        SelrifenSDKInterface.initState = 2;
+        SelrifenSDKInterface.initFailInfo = "-1";
+        Launch();
+        Assert.True(Until(() => MsgBox() != null));
+        StandInPlayer.Tick();
+        Assert.Equal(string.Empty, Text("PercentageLabel"));
+        UpdateSystem.Instance.SetPreloadTotal(4);
+        StandInPlayer.Tick();
+        Assert.Equal("0.3%", Text("PercentageLabel"));
+        StandInPlayer.Tick();
+        Assert.Equal("60.0%", Text("PercentageLabel"));
+        UpdateSystem.Instance.SetPreloadedCount(2);
+        StandInPlayer.Tick();
+        Assert.Equal("80.0%", Text("PercentageLabel"));
+    }
+
+    [Fact]
     public void SdkInitFailureWithOtherTextGoesOn()
     {
         SelrifenSDKInterface.initState = 7;
