@@ -53,11 +53,11 @@ public sealed class CdnServer : IDisposable
                 byte[] head = Encoding.ASCII.GetBytes(string.Format("HTTP/1.1 {0}\r\nContent-Length: {1}\r\nConnection: close\r\n\r\n",
                     found ? "200 OK" : "404 Not Found", body.Length));
                 stream.Write(head, 0, head.Length);
-                // About 1.6 MB/s, so a download's progress can be seen.
+                // About 800 KB/s, so a download's progress can be seen.
                 for (int sent = 0; sent < body.Length; sent += 8192)
                 {
                     stream.Write(body, sent, Math.Min(8192, body.Length - sent));
-                    Thread.Sleep(5);
+                    Thread.Sleep(10);
                 }
             }
             catch (IOException)

@@ -113,7 +113,7 @@ static class Program
             // Once in the game, the game keeps the update library's per-frame update going.
             if (s_inGame) UpdateSystem.Instance.Update();
             StandInPlayer.Tick();
-            Thread.Sleep(2);
+            Thread.Sleep(4);
             Print();
             if (clicks.Count > 0)
             {

@@ -182,14 +182,14 @@ namespace Selrifen.Update.Manager
             }
         }
 
-        // Speed = bytes over the last window of a second or more.
+        // Speed = bytes per second over the last window of a quarter second or more.
         void Sample()
         {
             long now = Environment.TickCount64, b = Interlocked.Read(ref bytesTotal);
             lock (speedLock)
             {
                 long dt = now - winStart;
-                if (dt < 1000) return;
+                if (dt < 250) return;
                 speed = winStart == 0 ? 0 : (int)Math.Min((b - winBytes) * 1000 / dt, int.MaxValue);
                 winStart = now;
                 winBytes = b;
