@@ -19,7 +19,8 @@ public static class StandInPlayer
     internal static readonly List<Coroutine> s_coroutines = new();
     internal static readonly List<KeyValuePair<Object, double>> s_pendingDestroy = new();
     internal static bool s_inFrame;
-    internal static int s_phase, s_frame, s_pendingWWW;
+    internal static bool s_afterLateUpdate;
+    internal static int s_frame, s_pendingWWW;
     internal static double s_time;
     internal static float s_delta;
     internal static readonly Stopwatch s_clock = Stopwatch.StartNew();
@@ -34,7 +35,7 @@ public static class StandInPlayer
         }
         foreach (Coroutine c in s_coroutines) c.m_done = true;
         s_objects.Clear(); s_behaviours.Clear(); s_coroutines.Clear(); s_pendingDestroy.Clear();
-        s_inFrame = false; s_phase = s_frame = 0; s_time = 0; s_delta = 0;
+        s_inFrame = s_afterLateUpdate = false; s_frame = 0; s_time = 0; s_delta = 0;
         s_clock.Restart();
         RenderSettings.ResetDefaults();
         Shader.s_registry.Clear();
@@ -67,7 +68,6 @@ public static class StandInPlayer
     static void Frame()
     {
         s_inFrame = true;
-        s_phase = 1;
         try
         {
             foreach (Action a in frameStarted?.GetInvocationList() ?? Array.Empty<Delegate>())
@@ -83,14 +83,11 @@ public static class StandInPlayer
             }
             for (int i = 0; i < n && i < s_behaviours.Count; i++)
                 if (s_behaviours[i] is { m_started: true } b && Live(b)) b.Send("Update");
-            s_phase = 2;
             RunCoroutines(false);
-            s_phase = 3;
             for (int i = 0; i < s_behaviours.Count; i++)
                 if (s_behaviours[i] is { m_started: true } b && Live(b)) b.Send("LateUpdate");
-            s_phase = 4;
+            s_afterLateUpdate = true;
             RunCoroutines(true);
-            s_phase = 5;
             for (int i = 0; i < s_pendingDestroy.Count; i++)
             {
                 KeyValuePair<Object, double> p = s_pendingDestroy[i];
@@ -101,8 +98,7 @@ public static class StandInPlayer
         }
         finally
         {
-            s_inFrame = false;
-            s_phase = 0;
+            s_inFrame = s_afterLateUpdate = false;
             s_objects.RemoveAll(o => o.m_destroyed);
             s_behaviours.RemoveAll(b => b.m_destroyed);
             s_coroutines.RemoveAll(c => c.m_done);
@@ -228,7 +224,7 @@ public sealed class Coroutine : YieldInstruction
                     return;
                 case WaitForEndOfFrame:
                     m_kind = EndOfFrame;
-                    if (!StandInPlayer.s_inFrame || StandInPlayer.s_phase >= 4) m_frame++;
+                    if (!StandInPlayer.s_inFrame || StandInPlayer.s_afterLateUpdate) m_frame++;
                     return;
                 case IEnumerator nested:
                     m_stack.Push(nested);

@@ -55,8 +55,7 @@ namespace Selrifen.Update
             if (s_onChange == null) return;
             foreach (Action<E_NetWorkState> listener in s_onChange.GetInvocationList())
             {
-                var owner = listener.Target as UnityEngine.Object;
-                if (listener.Target is UnityEngine.Object && owner == null) continue;
+                if (listener.Target is UnityEngine.Object owner && owner == null) continue;
                 try
                 {
                     listener(cur);
