@@ -31,12 +31,8 @@ namespace Selrifen.Update.Manager
             Write("flow " + f);
             Action<object> cb = beginCb;
             if (cb != null) Safe(() => cb(f));
-        }
-
-        void End(int f)
-        {
-            Action<int> cb = flowCb;
-            if (cb != null) Safe(() => cb(f));
+            Action<int> flow = flowCb;
+            if (flow != null) Safe(() => flow(f));
         }
 
         void Finish(bool ok, int code)
@@ -88,7 +84,6 @@ namespace Selrifen.Update.Manager
                 if (inAppXml == null) Err("no in-app LocalVersion.xml at " + inAppXmlPath);
                 else if (!Save(localXml, inAppXml)) { Finish(false, -16); yield break; }
                 transRes = true;
-                End(FTrans);
                 yield return null;
             }
 
@@ -97,7 +92,6 @@ namespace Selrifen.Update.Manager
             yield return null;
             int r = ReadLocal();
             if (r != 0) { Finish(false, r); yield break; }
-            End(FLocal);
 
             // 3. the remote xml
             if (onlyTrans) { Finish(true, 5); yield break; }
@@ -123,7 +117,6 @@ namespace Selrifen.Update.Manager
             if (data == null) { Finish(false, -3); yield break; }
             remote = ParseRemote(data, from);
             if (remote == null) { Finish(false, -14); yield break; }
-            End(FRemote);
             yield return null;
 
             // 4. a newer client: ask, fetch the package, hand it over
@@ -147,7 +140,7 @@ namespace Selrifen.Update.Manager
                 }
                 Action<bool> client = clientCb;
                 if (client != null) Safe(() => client(ok));
-                if (ok) { End(FClient); Finish(true, 3); yield break; }
+                if (ok) { Finish(true, 3); yield break; }
                 while (true) yield return null; // the form offers Restart
             }
 
@@ -166,7 +159,6 @@ namespace Selrifen.Update.Manager
                     prDone++;
                     if (sw.ElapsedMilliseconds > 30) { yield return null; sw.Restart(); }
                 }
-                End(FCheck);
                 yield return null;
                 if (need.Count > 0)
                 {
@@ -182,7 +174,6 @@ namespace Selrifen.Update.Manager
                     if (s.Failed > 0) { Finish(false, -18); yield break; }
                 }
                 if (!SetLocalRes(remote.Res)) { Finish(false, -13); yield break; }
-                if (need.Count > 0) End(FRepair);
                 yield return null;
             }
             Begin(FFinish);

@@ -186,8 +186,7 @@ public struct Color
 
 public static class Random
 {
-    static System.Random s_rng = new(0);
-    public static void InitState(int seed) => s_rng = new System.Random(seed);
+    static readonly System.Random s_rng = new();
     public static float value => (float)s_rng.NextDouble();
     public static int Range(int min, int max) => max <= min ? min : s_rng.Next(min, max); // max exclusive
     public static float Range(float min, float max) => min + (max - min) * (float)s_rng.NextDouble();

@@ -45,7 +45,6 @@ public static class StandInPlayer
         Debug.isDebugBuild = true;
         LayerMask.s_layers = null;
         PlayerPrefs.ClearCache();
-        Random.InitState(0);
         quitRequested = false;
         openedUrls.Clear();
     }
