@@ -18,7 +18,6 @@ public sealed class CdnServer : IDisposable
     public CdnServer(string folder)
     {
         m_folder = Path.GetFullPath(folder);
-        m_listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
         m_listener.Start();
         Task.Run(Serve);
     }

@@ -14,17 +14,23 @@ using UnityEngine;
 static class Program
 {
     static readonly Dictionary<string, string> s_shown = new Dictionary<string, string>();
-    static int s_events;
+    static int s_events, s_urls;
     static bool s_inGame;
 
     static int Main(string[] args)
     {
         var opts = new Dictionary<string, List<string>>();
+        // --click, --net-after and --scene-res, played in command-line order.
+        var steps = new Queue<KeyValuePair<string, string>>();
         for (int i = 0; i < args.Length; i++)
         {
             if (!args[i].StartsWith("--")) { opts[args[i]] = new List<string>(); continue; }
             if (!opts.ContainsKey(args[i])) opts[args[i]] = new List<string>();
-            if (i + 1 < args.Length && !args[i + 1].StartsWith("--")) opts[args[i]].Add(args[++i]);
+            if (i + 1 < args.Length && !args[i + 1].StartsWith("--"))
+            {
+                if (args[i] is "--click" or "--net-after" or "--scene-res") steps.Enqueue(new KeyValuePair<string, string>(args[i], args[i + 1]));
+                opts[args[i]].Add(args[++i]);
+            }
         }
         Func<string, string, string> opt = (name, def) => opts.ContainsKey(name) && opts[name].Count > 0 ? opts[name][0] : def;
         StandInPlayer.logWriter = opts.ContainsKey("--log") ? Console.Error : null;
@@ -40,6 +46,9 @@ static class Program
         Application.streamingAssetsPath = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
         Application.platform = RuntimePlatform.Android;
         Application.dataPath = MakePackage(Application.streamingAssetsPath, Path.Combine(root, "game.apk"));
+        // The run's own folder goes when the run ends, also when it fails.
+        AppDomain.CurrentDomain.ProcessExit += (s, e) => Directory.Delete(root, true);
+        AppDomain.CurrentDomain.UnhandledException += (s, e) => Directory.Delete(root, true);
         Application.internetReachability = Reachability(opt("--net", "wifi"));
         Screen.width = 1280; Screen.height = 720;
         SelrifenSDKInterface.initState = int.Parse(opt("--sdk-state", "0"));
@@ -54,29 +63,19 @@ static class Program
         {
             new GameObject("UIRoot", typeof(UIRoot));
             var launcher = new GameObject("Launcher").AddComponent<GameLauncher>();
-            var clicks = new Queue<string>(opts.ContainsKey("--click") ? opts["--click"] : new List<string>());
             int frames = int.Parse(opt("--frames", "3000"));
-            Run(() => launcher.enteredGame || StandInPlayer.quitRequested, clicks, frames);
+            Run(() => launcher.enteredGame || StandInPlayer.quitRequested, steps, frames);
             if (launcher.enteredGame && !StandInPlayer.quitRequested)
             {
                 Console.WriteLine("== entered game");
-                if (opts.ContainsKey("--net-after")) Application.internetReachability = Reachability(opt("--net-after", "wifi"));
                 Console.WriteLine("== background download");
                 UpdateSystem.Instance.InitialBackDownload();
                 UpdateSystem.Instance.ResetDownloadFloatIconPos();
                 Console.WriteLine("   state {0}, total {1}", UpdateSystem.Instance.backDownloadState, UpdateSystem.Instance.BackDownloadTotalSize);
-                if (opts.ContainsKey("--scene-res"))
-                {
-                    var list = opt("--scene-res", string.Empty).Split(',').Where(s => s.Length > 0).ToList();
-                    Console.WriteLine("== scene resources {0}", string.Join(",", list));
-                    bool wait = UpdateSystem.Instance.CheckSceneResExistByResList(list,
-                        () => Console.WriteLine("   scene callback"), () => Console.WriteLine("   scene download cancelled"));
-                    Console.WriteLine("   wait for the scene download: {0}", wait);
-                }
                 s_inGame = true;
                 Run(() => UpdateSystem.Instance.backDownloadState == UpdateSystem.BackDownloadState.AlreadyTriggerDownload
-                    && UpdateSystem.Instance.IsBaseResDownloadFinish() && UpdateSystem.Instance.CurSceneDownloadFinish && clicks.Count == 0
-                    && !GameObject.Find("FloatIcon"), clicks, frames);
+                    && UpdateSystem.Instance.IsBaseResDownloadFinish() && UpdateSystem.Instance.CurSceneDownloadFinish && steps.Count == 0
+                    && !GameObject.Find("FloatIcon"), steps, frames);
                 Console.WriteLine("   scene download finished {0}, failed {1}", UpdateSystem.Instance.CurSceneDownloadFinish, UpdateSystem.Instance.CurSceneDownloadFail);
             }
             Console.WriteLine(StandInPlayer.quitRequested ? "== quit" : launcher.enteredGame ? "== in game" : "== still on the launch screens");
@@ -106,7 +105,9 @@ static class Program
         return apk;
     }
 
-    static void Run(Func<bool> done, Queue<string> clicks, int frames)
+    // A click waits until its object is active; a network change or a scene's resources wait
+    // until the game is entered and the background download has been started.
+    static void Run(Func<bool> done, Queue<KeyValuePair<string, string>> steps, int frames)
     {
         for (int frame = 0; frame < frames && !done(); frame++)
         {
@@ -115,15 +116,30 @@ static class Program
             StandInPlayer.Tick();
             Thread.Sleep(4);
             Print();
-            if (clicks.Count > 0)
+            if (steps.Count == 0 || (!s_inGame && steps.Peek().Key != "--click")) continue;
+            var step = steps.Peek();
+            if (step.Key == "--click")
             {
-                var go = GameObject.Find(clicks.Peek());
+                var go = GameObject.Find(step.Value);
                 var listener = go != null ? go.GetComponent<UIEventListener>() : null;
                 if (listener != null && listener.onClick != null)
                 {
-                    Console.WriteLine("   click {0}", clicks.Dequeue());
+                    Console.WriteLine("   click {0}", steps.Dequeue().Value);
                     listener.onClick(go);
                 }
+            }
+            else if (steps.Dequeue().Key == "--net-after")
+            {
+                Console.WriteLine("== network {0}", step.Value);
+                Application.internetReachability = Reachability(step.Value);
+            }
+            else
+            {
+                var list = step.Value.Split(',').Where(s => s.Length > 0).ToList();
+                Console.WriteLine("== scene resources {0}", string.Join(",", list));
+                bool wait = UpdateSystem.Instance.CheckSceneResExistByResList(list,
+                    () => Console.WriteLine("   scene callback"), () => Console.WriteLine("   scene download cancelled"));
+                Console.WriteLine("   wait for the scene download: {0}", wait);
             }
         }
     }
@@ -139,7 +155,7 @@ static class Program
             var label = w as UILabel;
             var tex = w as UITexture;
             var sprite = w as UISprite;
-            string value = label != null ? "\"" + label.text.Replace("\n", " ") + "\"" : tex != null ? (tex.mainTexture != null ? "texture " + tex.mainTexture.width + "x" + tex.mainTexture.height : "no texture")
+            string value = label != null ? "\"" + label.text.Replace("\n", " ") + "\"" : tex != null ? (tex.mainTexture != null ? "texture " + tex.mainTexture.name + " " + tex.mainTexture.width + "x" + tex.mainTexture.height : "no texture")
                 : sprite != null ? sprite.spriteName + " " + sprite.fillAmount.ToString("F2") : string.Empty;
             if (w.color != Color.white) value += " " + w.color;
             now[path] = value;
@@ -160,5 +176,6 @@ static class Program
                 Console.WriteLine("   {0} SDK event {1} {2}", Time.frameCount, e.Key, e.Value);
             }
         }
+        for (; s_urls < StandInPlayer.openedUrls.Count; s_urls++) Console.WriteLine("   {0} opened {1}", Time.frameCount, StandInPlayer.openedUrls[s_urls]);
     }
 }
