@@ -31,8 +31,8 @@ namespace Selrifen.Update.Manager
             Write("flow " + f);
             Action<object> cb = beginCb;
             if (cb != null) Safe(() => cb(f));
-            Action<int> flow = flowCb;
-            if (flow != null) Safe(() => flow(f));
+            Action<int> step = flowCb;
+            if (step != null) Safe(() => step(f));
         }
 
         void Finish(bool ok, int code)

@@ -65,7 +65,7 @@ namespace Selrifen.Update.Manager
 
         // Inputs the stand-in has no use for: platform, video, downloader mark, device id, cache size, in-app/last res versions.
         public void SetDownloaderMark(bool mark) { }
-        public void SetUpdateFlowCallBack(Action<int> onFlowDone) { flowCb = onFlowDone; }
+        public void SetUpdateFlowCallBack(Action<int> onStepBegin) { flowCb = onStepBegin; }
         public void SetImeiOrMacOrIdfa(string id) { }
         public void Set_NoticeDiskSpaceCallBack(Action<int> needMB) { diskCb = needMB; }
 
