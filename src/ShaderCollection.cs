@@ -225,12 +225,12 @@ public class ShaderCollection : MonoSingleton<ShaderCollection>
     //获取shader的特效属性
     private KeyValuePair<string, int> _GetShaderProps(Shader shader)
     {
-        KeyValuePair<string,int> ret = new KeyValuePair<string, int>(string.Empty,0);
+        KeyValuePair<string,int> ret;
         if (m_shaderProps!=null && m_shaderProps.TryGetValue(shader, out ret))
         {
         	return ret;
         }
-        return ret;
+        return new KeyValuePair<string, int>(string.Empty,0);
     }
 
     /// <summary>

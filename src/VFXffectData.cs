@@ -184,9 +184,9 @@ public class VFXffectData : MonoBehaviourBinder
             case ParticleSystemCurveMode.TwoConstants:
                 return minMaxCurve.constantMax;
             case ParticleSystemCurveMode.Curve:
-                return GetMaxValueOfCurve(minMaxCurve.curve);
+                return GetMaxValueOfCurve(minMaxCurve.curve) * minMaxCurve.curveMultiplier;
             case ParticleSystemCurveMode.TwoCurves:
-                return Math.Max(GetMaxValueOfCurve(minMaxCurve.curveMin), GetMaxValueOfCurve(minMaxCurve.curveMax));
+                return Math.Max(GetMaxValueOfCurve(minMaxCurve.curveMin), GetMaxValueOfCurve(minMaxCurve.curveMax)) * minMaxCurve.curveMultiplier;
         }
         return 0;
     }
@@ -268,6 +268,8 @@ public class VFXffectData : MonoBehaviourBinder
             m_isPlaceholder = name.StartsWith(PlaceHolderPrefix, StringComparison.Ordinal);
         }
 
+        m_animations = null;
+        m_animators = null;
         m_particleSystems = null;
         m_trailRenderers = null;
         m_particleSystemsInfo = null;

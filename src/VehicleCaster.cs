@@ -14,23 +14,25 @@ public class VehicleCaster : MonoBehaviour
     }
 
     /// <summary>
-    /// NameToLayer returns -1 for an unknown layer name. In C#, 1 &lt;&lt; -1 shifts by 31 and sets
-    /// bit 31.
+    /// NameToLayer returns -1 for an unknown layer name; such a name adds no layer.
     /// </summary>
     static int GetLayerMask(params string[] layers)
     {
         int mask = 0;
         for (int i = 0; i < layers.Length; i++)
         {
-            mask |= 1 << LayerMask.NameToLayer(layers[i]);
+            int layer = LayerMask.NameToLayer(layers[i]);
+            if (layer >= 0) mask |= 1 << layer;
         }
         return mask;
     }
 
     /// <summary>
-    /// Built once when the class is first used, so both layers must already be defined by then.
+    /// Built once on first use (the first LateUpdate), since layer names cannot be looked up while
+    /// the component is constructed or deserialized.
     /// </summary>
-    public static readonly int TerrainPath_Mask = GetLayerMask("Terrain","TerrainMesh");
+    static readonly System.Lazy<int> s_terrainPathMask = new System.Lazy<int>(() => GetLayerMask("Terrain","TerrainMesh"));
+    public static int TerrainPath_Mask { get { return s_terrainPathMask.Value; } }
 
     static bool GetHeightOnTerrain(float aX, float aZ, ref float aHeight)
     {

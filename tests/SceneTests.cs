@@ -120,6 +120,7 @@ public class SceneTests : PlayerTest
         Assert.Equal(new KeyValuePair<string, int>("ShadowCaster=Yes", 1), ShaderCollection.GetShaderProps(rim));
         Assert.Equal(new KeyValuePair<string, int>("ShadowCaster=Yes-Skinning", 1), ShaderCollection.GetShaderProps(twin));
         Assert.Equal(new KeyValuePair<string, int>(string.Empty, 0), ShaderCollection.GetShaderProps(plain));
+        Assert.Equal(new KeyValuePair<string, int>(string.Empty, 0), ShaderCollection.GetShaderProps(Shader.Create("scene/uncached", true)));
     }
 
     static T Add<T>(Transform parent, string name) where T : Component
@@ -171,6 +172,8 @@ public class SceneTests : PlayerTest
         Assert.Single(fx.m_animators);
         Assert.Equal(5.5f, fx.m_duration, 4);
         Assert.False(fx.m_isPlaceholder);
+        main.startLifetime = new ParticleSystem.MinMaxCurve(2f, new AnimationCurve(new Keyframe(0, 1), new Keyframe(1, 3)));
+        Assert.Equal(8.5f, fx.GetDuration(), 4);
     }
 
     static Transform Vehicle()
