@@ -122,9 +122,12 @@ public class UpdateFormTests : LaunchTest
         Assert.True(StandInPlayer.quitRequested);
     }
 
-    [Fact]
-    public void NewClientIsDownloadedAndHandedToTheInstaller()
+    [Theory]
+    [InlineData(RuntimePlatform.Android, false)]
+    [InlineData(RuntimePlatform.IPhonePlayer, true)]
+    public void NewClientIsDownloadedAndHandedToTheInstaller(RuntimePlatform platform, bool entersGame)
     {
+        Application.platform = platform;
         SetRemote("AppVersion", "1.0.1");
         AddFile("client/game-1.0.1.apk", FiveMB + 100, true);
         var launcher = Launch();
@@ -133,8 +136,8 @@ public class UpdateFormTests : LaunchTest
         Click("OkBtn");
         Assert.True(Until(() => Sent(5000)));
         Assert.Equal("file://" + Path.Combine(store, "game-1.0.1.apk"), StandInPlayer.openedUrls.Single());
-        Until(() => false, 30);
-        Assert.False(launcher.enteredGame);
+        Until(() => launcher.enteredGame, 30);
+        Assert.Equal(entersGame, launcher.enteredGame);
     }
 
     [Fact]
@@ -169,6 +172,7 @@ public class UpdateFormTests : LaunchTest
             zip.CreateEntryFromFile(Path.Combine(streaming, "AssetBundles/ui.ab"), "assets/AssetBundles/ui.ab");
             zip.CreateEntryFromFile(Path.Combine(streaming, "LocalVersion.xml"), "assets/LocalVersion.xml");
         }
+        Application.platform = RuntimePlatform.Android;
         Application.dataPath = apk;
         var launcher = Launch();
         Assert.True(Until(() => launcher.enteredGame));

@@ -120,7 +120,14 @@ public class UIUpdateForm : MonoBehaviour
 
 		s_storePath = Common.PersistentPath.persistentDataPath+"/StreamingAssets";
 
-        _pType = AndroidPlatform;
+        if (Application.platform == RuntimePlatform.Android)
+        {
+            _pType = AndroidPlatform;
+        }
+        else if (Application.platform == RuntimePlatform.IPhonePlayer)
+        {
+            _pType = IOSPlatform;
+        }
         // The local version file lives in the store directory, e.g. persistent path +
         // "/StreamingAssets/LocalVersion.xml".
         s_localXmlAbsPath = s_storePath + "/LocalVersion.xml";
@@ -442,7 +449,7 @@ public class UIUpdateForm : MonoBehaviour
 	/// progress callbacks, so the bar has a total. The second runs only when the first returned 0
 	/// and reports each entry through SetUncompressZipProgress. Only entries under "assets"
 	/// matching the bin or AssetBundles patterns are taken. The first element of the result is the
-	/// error code, 0 meaning success.
+	/// error code, 0 meaning success; a call that gives no result returns -1.
 	/// </summary>
 	int UncompressZip(string srcPath, string outRootPath)
 	{
@@ -464,7 +471,7 @@ public class UIUpdateForm : MonoBehaviour
 			
 		}
 		
-		error = mo[0];
+		error = mo != null ? mo[0] : -1;
 		if (error == 0)
 		{
 			_c_UncompressTotal = mo[2];
@@ -484,7 +491,7 @@ public class UIUpdateForm : MonoBehaviour
 				Common.UDebug.Print("total wrote: {0}", moperror[3]);
 			}
 			
-			error = moperror[0];
+			error = moperror != null ? moperror[0] : -1;
 		}
 		return error;
 	}

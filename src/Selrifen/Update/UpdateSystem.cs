@@ -337,7 +337,7 @@ namespace Selrifen.Update
             if (bundleIdList != null && bundleIdList.Count > 0)
             {
                 // Sent for every non-empty list, before the network is checked.
-                SelrifenSDKInterface.SendLogToBI(BackDown_LoadLevel_4G_Wait, string.Empty);
+                SelrifenSDKInterface.SendLogToBI(BackDown_LoadLevel_Download, string.Empty);
 
                 PauseCurSceneDownload(); // 暂停当前界面资源下载。以确保同一个bundle不会下两次。避免zlzs和xd下载sdk死锁。
                 // 触发当前场景资源下载.
