@@ -43,9 +43,10 @@ static class Program
         string root = Path.Combine(Path.GetTempPath(), "example-" + Guid.NewGuid().ToString("N"));
         Application.persistentDataPath = Path.GetFullPath(opt("--persistent", Path.Combine(root, "persistent")));
         Directory.CreateDirectory(Application.persistentDataPath);
-        Application.streamingAssetsPath = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
         Application.platform = RuntimePlatform.Android;
-        Application.dataPath = MakePackage(Application.streamingAssetsPath, Path.Combine(root, "game.apk"));
+        Application.dataPath = MakePackage(Path.Combine(AppContext.BaseDirectory, "StreamingAssets"), Path.Combine(root, "game.apk"));
+        // As on the device, the streaming assets are read from inside the package.
+        Application.streamingAssetsPath = "jar:file://" + Application.dataPath + "!/assets";
         // The run's own folder goes when the run ends, also when it fails.
         AppDomain.CurrentDomain.ProcessExit += (s, e) => Directory.Delete(root, true);
         AppDomain.CurrentDomain.UnhandledException += (s, e) => Directory.Delete(root, true);

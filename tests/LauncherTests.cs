@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using Raldania.Start;
 using UnityEngine;
 using Xunit;
@@ -21,18 +22,34 @@ public class LauncherTests : LaunchTest
         return bg != null ? bg.GetComponent<UITexture>().mainTexture : null;
     }
 
-    [Fact]
-    public void AndroidShowsTheLogoThenAPackagedBackgroundUntilTheGame()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void AndroidShowsTheLogoThenAPackagedBackgroundUntilTheGame(bool inPackage)
     {
         Application.platform = RuntimePlatform.Android;
         Directory.CreateDirectory(Path.Combine(streaming, "NotSame"));
         File.WriteAllBytes(Path.Combine(streaming, "NotSame/defaultLoading_0.png"), Png(8, 6));
+        if (inPackage)
+        {
+            // As on the device: the streaming assets are entries of the package.
+            Application.dataPath = Path.Combine(persistent, "game.apk");
+            using (var zip = ZipFile.Open(Application.dataPath, ZipArchiveMode.Create))
+            {
+                foreach (var file in Directory.GetFiles(streaming, "*", SearchOption.AllDirectories))
+                {
+                    zip.CreateEntryFromFile(file, "assets/" + Path.GetRelativePath(streaming, file));
+                }
+            }
+            Application.streamingAssetsPath = "jar:file://" + Application.dataPath + "!/assets";
+        }
         var launcher = Launch();
         StandInPlayer.Tick();
         Assert.Equal(4, Background().width);
         Assert.True(Until(() => Background() != null && Background().width == 8));
         Assert.True(Until(() => launcher.enteredGame));
         Assert.False(Shown("UIBg"));
+        Assert.Equal("Entering the game...", Selrifen.Update.Updatelanguage.GetStringByName("launcher_game"));
     }
 
     [Fact]
@@ -96,6 +113,8 @@ public class LauncherTests : LaunchTest
     [InlineData("test device", "load old update dll")]
     [InlineData("backup cdn", "load old update dll")]
     [InlineData("bad local xml", "load in apk update dll")]
+    [InlineData("saved library broken", "load in apk update dll")]
+    [InlineData("download of another md5", "load in apk update dll")]
     public void SelfUpdateLoadsTheRightLibrary(string branch, string log)
     {
         string inApp = Path.Combine(streaming, "SelrifenUpdate/SelrifenUpdate.bytes");
@@ -103,7 +122,7 @@ public class LauncherTests : LaunchTest
         byte[] lib = File.ReadAllBytes(inApp);
         SetRemote("SelrifenUpdate/DllUrl", inApp);
         SetRemote("SelrifenUpdate/DllMd5", Md5(lib));
-        if (branch == "md5 mismatch")
+        if (branch == "md5 mismatch" || branch == "download of another md5")
         {
             Directory.CreateDirectory(Path.GetDirectoryName(local));
             File.WriteAllBytes(local, new byte[] { 1, 2, 3 });
@@ -120,6 +139,16 @@ public class LauncherTests : LaunchTest
             SetLocal("VersionInfoURL", cdn.Replace("-cdn", "-cdnA") + "/RemoteVersion.xml");
             SetLocal("remoteXmlBackupCdn", "-cdnA,-cdn");
         }
+        else if (branch == "saved library broken")
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(local));
+            File.WriteAllBytes(local, new byte[] { 1, 2, 3 });
+            SetRemote("SelrifenUpdate/DllMd5", Md5(new byte[] { 1, 2, 3 }));
+        }
+        if (branch == "download of another md5")
+        {
+            SetRemote("SelrifenUpdate/DllUrl", Path.Combine(cdn, "RemoteVersion.xml"));
+        }
         else if (branch == "bad local xml")
         {
             File.WriteAllText(Path.Combine(streaming, "LocalVersion.xml"), "<local_info>");
@@ -135,6 +164,7 @@ public class LauncherTests : LaunchTest
         Assert.IsType<bool>(GameStart.Instance.AssemblyCallFun("Running"));
         Assert.Equal(branch != "bad local xml", GameStart.Instance.AreadyDownloadRemoteXml);
         if (branch == "md5 mismatch") Assert.Equal(lib, File.ReadAllBytes(local));
+        if (branch == "download of another md5") Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(local));
         if (branch == "test device") Assert.DoesNotContain("update self...", logs);
     }
 }

@@ -1,4 +1,6 @@
-// Stand-in for the Unity engine: WWW downloads of file paths and http(s) URLs on a background task.
+// Stand-in for the Unity engine: WWW downloads of file paths, package entries (jar:) and http(s) URLs on a
+// background task.
+using System.IO.Compression;
 using System.Net.Http;
 using System.Threading.Tasks;
 
@@ -29,16 +31,28 @@ public class WWW : CustomYieldInstruction, IDisposable
     public override bool keepWaiting => !m_done;
     public void Dispose() => m_cancel.Cancel();
 
+    static byte[] ReadEntry(string zipPath, string entry)
+    {
+        using ZipArchive zip = ZipFile.OpenRead(zipPath);
+        using Stream s = zip.GetEntry(entry).Open();
+        using var m = new MemoryStream();
+        s.CopyTo(m);
+        return m.ToArray();
+    }
+
     async Task Fetch()
     {
         try
         {
-            string path = url.StartsWith("file://", StringComparison.OrdinalIgnoreCase) ? Uri.UnescapeDataString(url.Substring(7))
-                : !url.Contains("://") && Path.IsPathRooted(url) ? url : null;
+            // Android's streaming assets: jar:file://<package>!/<entry>
+            int bang = url.StartsWith("jar:", StringComparison.OrdinalIgnoreCase) ? url.IndexOf("!/", StringComparison.Ordinal) : -1;
+            string file = bang > 0 ? url.Substring(4, bang - 4) : url;
+            string path = file.StartsWith("file://", StringComparison.OrdinalIgnoreCase) ? Uri.UnescapeDataString(file.Substring(7))
+                : !file.Contains("://") && Path.IsPathRooted(file) ? file : null;
             if (path != null && path.Length > 2 && path[0] == '/' && path[2] == ':') path = path.Substring(1); // file:///C:/x
             if (path != null)
             {
-                try { m_bytes = File.ReadAllBytes(path); }
+                try { m_bytes = bang > 0 ? ReadEntry(path, url.Substring(bang + 2)) : File.ReadAllBytes(path); }
                 catch (Exception) { m_error = "Couldn't open file " + path; }
             }
             else if (url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))

@@ -157,12 +157,24 @@ namespace Raldania.Start
         GameObject m_uiTexBgGo = null;
         const string BG_PATH = "Default/Texture/defaultLoading";
         const string LOGO_PATH = "Default/Texture/logo";
+        // On Android the streaming assets sit inside the package, behind a jar: URL that only WWW
+        // reads; null when the file cannot be read.
+        public static byte[] ReadStreamingAsset(string path)
+        {
+            if (!path.Contains("://"))
+            {
+                return File.Exists(path) ? File.ReadAllBytes(path) : null;
+            }
+            WWW www = new WWW(path);
+            while (!www.isDone) { }
+            return string.IsNullOrEmpty(www.error) ? www.bytes : null;
+        }
         public UnityEngine.Texture CreateTextureFromFileStream(string path, TextureFormat format = TextureFormat.ARGB32, int width = 1, int height = 1)
         {
             UnityEngine.Texture retTexture = null;
             try
             {
-                byte[] buffer = System.IO.File.ReadAllBytes(path);
+                byte[] buffer = ReadStreamingAsset(path);
                 if (buffer != null && buffer.Length > 0)
                 {
                     Texture2D texture = new Texture2D(width, height, format, false);
@@ -219,7 +231,7 @@ namespace Raldania.Start
                 {
                     int next = UnityEngine.Random.Range(0, random);
                     string temPath = string.Format("{0}/{1}", Application.streamingAssetsPath, "NotSame/" + string.Format("defaultLoading_{0}.png", next));
-                    if (File.Exists(temPath))
+                    if (ReadStreamingAsset(temPath) != null)
                     {
                         path = temPath;
                         break;
@@ -462,9 +474,10 @@ namespace Raldania.Start
 
                                     if (wwwUpdate.isDone)
                                     {
-                                        if (!string.IsNullOrEmpty(wwwUpdate.error) || wwwUpdate.bytes == null || wwwUpdate.bytes.Length == 0)
+                                        if (!string.IsNullOrEmpty(wwwUpdate.error) || wwwUpdate.bytes == null || wwwUpdate.bytes.Length == 0
+                                            || !MD5Bytes(wwwUpdate.bytes).Equals(updateMd5))
                                         {
-                                            ULogFile.sharedInstance.LogError("selrifenupdate www.bytes is null or error");
+                                            ULogFile.sharedInstance.LogError("selrifenupdate www.bytes is null, error or of another md5");
                                             loadUpdateDllInApp = true;
                                         }
                                         else
@@ -493,7 +506,8 @@ namespace Raldania.Start
                     }
                 }
             }
-            if (loadUpdateDllInApp)
+            // Also when the saved or downloaded library did not load.
+            if (loadUpdateDllInApp || _updateInstance == null)
             {
                 string updateDllInApp = string.Empty;
                 updateDllInApp = Application.streamingAssetsPath + "/SelrifenUpdate/SelrifenUpdate.bytes";
@@ -773,6 +787,10 @@ namespace Raldania.Start
             {
             }
             return string.Empty;
+        }
+        string MD5Bytes(byte[] bytes)
+        {
+            return BitConverter.ToString(new MD5CryptoServiceProvider().ComputeHash(bytes)).Replace("-", "").ToLower();
         }
         Dictionary<string, MethodInfo> _assemblyMembers = new Dictionary<string, MethodInfo>();
         void AssemblyMemberInfo(System.Reflection.Assembly updateAssembly)

@@ -20,9 +20,10 @@ namespace Selrifen.Update
             {
                 s_strings = new Dictionary<string, string>();
                 s_loadedFrom = path;
-                if (File.Exists(path))
+                byte[] data = Raldania.Start.GameStart.ReadStreamingAsset(path);
+                if (data != null)
                 {
-                    foreach (var line in File.ReadAllLines(path))
+                    foreach (var line in new StreamReader(new MemoryStream(data)).ReadToEnd().Replace("\r\n", "\n").Split('\n'))
                     {
                         int eq = line.IndexOf('=');
                         if (eq > 0) s_strings[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Replace("\\n", "\n");
