@@ -774,14 +774,7 @@ namespace Raldania.Start
             }
             try
             {
-                MD5 md5 = new MD5CryptoServiceProvider();
-                byte[] hash = md5.ComputeHash(File.ReadAllBytes(filePath));
-                StringBuilder sb = new StringBuilder();
-                for (int i = 0; i < hash.Length; i++)
-                {
-                    sb.Append(hash[i].ToString("x2"));
-                }
-                return sb.ToString();
+                return MD5Bytes(File.ReadAllBytes(filePath));
             }
             catch (Exception)
             {
@@ -790,7 +783,14 @@ namespace Raldania.Start
         }
         string MD5Bytes(byte[] bytes)
         {
-            return BitConverter.ToString(new MD5CryptoServiceProvider().ComputeHash(bytes)).Replace("-", "").ToLower();
+            MD5 md5 = new MD5CryptoServiceProvider();
+            byte[] hash = md5.ComputeHash(bytes);
+            StringBuilder sb = new StringBuilder();
+            for (int i = 0; i < hash.Length; i++)
+            {
+                sb.Append(hash[i].ToString("x2"));
+            }
+            return sb.ToString();
         }
         Dictionary<string, MethodInfo> _assemblyMembers = new Dictionary<string, MethodInfo>();
         void AssemblyMemberInfo(System.Reflection.Assembly updateAssembly)
