@@ -910,15 +910,21 @@ namespace Raldania.Start
                 yield return wwwShareImg;
                 try
                 {
-                    if (File.Exists(_shareImgLocalePath))
-                    {
-                        File.Delete(_shareImgLocalePath);
-                    }
                     if (wwwShareImg.isDone && string.IsNullOrEmpty(wwwShareImg.error))
                     {
+                        if (File.Exists(_shareImgLocalePath))
+                        {
+                            File.Delete(_shareImgLocalePath);
+                        }
                         Texture2D shareImg = wwwShareImg.texture;
                         byte[] bytes = shareImg.EncodeToPNG();
                         File.WriteAllBytes(_shareImgLocalePath, bytes);
+                    }
+                    else
+                    {
+                        //下载失败 保留旧图 下次启动重新获取
+                        PlayerPrefs.DeleteKey(_ShareImgPrefsKey);
+                        PlayerPrefs.Save();
                     }
                 }
                 catch (IOException ex)
