@@ -27,7 +27,7 @@ public class UIUpdateForm : MonoBehaviour
     #region C#expose function
 
     private bool _onlyUseTransRes = true;
-    private int _pType = 2;
+    private int _pType = WindowsPlatform;
     #endregion c#expose
 
     /// <summary>
@@ -181,7 +181,7 @@ public class UIUpdateForm : MonoBehaviour
     int _initSDKState = 0;
     /// <summary>
     /// SDK states 0 and 1 both continue to the network check and the update. Any other value is a
-    /// failure, reported as event 100001 with the failure text.
+    /// failure, reported as SDKInitFailure with the failure text.
     /// </summary>
     void CheckSDKInItState()
     {
@@ -201,7 +201,7 @@ public class UIUpdateForm : MonoBehaviour
             GameStart.Instance.AssemblyCallFun("SetTransData",new object[]{GameStart.Instance.InAppClientVersion,string.Empty,0,0,0,string.Empty,string.Empty});
             string msg = SelrifenSDKInterface.CallStaticMethod<string>("GetSDKInitFailInfo");
             Common.ULogFile.sharedInstance.GLog("TD","CheckSDKInItState onInitFailure :{0}",msg);
-            SelrifenSDKInterface.SendLogToBI(100001,msg);
+            SelrifenSDKInterface.SendLogToBI(UpdateSystem.SDKInitFailure,msg);
             // The failure text "-1" shows the no-network message. Only exit is offered and the
             // update never starts; any other failure text still continues.
             if(msg == "-1"){
@@ -784,36 +784,36 @@ public class UIUpdateForm : MonoBehaviour
             case RET_FAIL_DOWNLOAD_MAP_FILE:
             case RET_FAIL_MAP_MD5_ERROR:
                 retstr = Updatelanguage.GetStringByName("error_msg_download_mapfile_fail");
-                SelrifenSDKInterface.SendLogToBI(6001,string.Empty);
+                SelrifenSDKInterface.SendLogToBI(UpdateSystem.Error_DownloadMapFileFaild,string.Empty);
                 break;
             case RET_FAIL_DOWNLOAD_RES_XML:
                 retstr = Updatelanguage.GetStringByName("error_msg_download_remotexml_fail");
-                SelrifenSDKInterface.SendLogToBI(4001,string.Empty);
+                SelrifenSDKInterface.SendLogToBI(UpdateSystem.Error_DownloadRemoteFaild,string.Empty);
                 break;
             case RET_FAIL_PARSE_LOCAL_XML_FILE:
             case RET_FAIL_LOCAL_XML_NOT_EXIST:
                 retstr = Updatelanguage.GetStringByName("error_msg_pars_localxml_fail");
-                SelrifenSDKInterface.SendLogToBI(3001,string.Empty);
+                SelrifenSDKInterface.SendLogToBI(UpdateSystem.Error_Parse_LocalXmlFaild,string.Empty);
                 break;
             case RET_FAIL_PARSE_MAP_FILE:
                 retstr = Updatelanguage.GetStringByName("error_msg_pars_mapfile_fail");
-                SelrifenSDKInterface.SendLogToBI(6002,string.Empty);
+                SelrifenSDKInterface.SendLogToBI(UpdateSystem.Error_ParseMapFileFaild,string.Empty);
                 break;
             case RET_FAIL_PARSE_RES_XML_FILE:
             case RET_FAIL_RES_FILE_MD5_ERROR:
             case RET_FAIL_RES_FILE_NOT_EXIST:
             case RET_FAIL_RES_XML_PATH_ERROR:
                 retstr = Updatelanguage.GetStringByName("error_msg_pars_remotexml_fail");
-                SelrifenSDKInterface.SendLogToBI(4002,string.Empty);
+                SelrifenSDKInterface.SendLogToBI(UpdateSystem.Error_ParseRemoteFaild,string.Empty);
                 break;
             case RET_FAIL_TRANS_FAIL:
             case RET_FAIL_UNZIP_RES_FILE:
                 retstr = Updatelanguage.GetStringByName("error_msg_unzip_res_fail");
-                SelrifenSDKInterface.SendLogToBI(2001,string.Empty);
+                SelrifenSDKInterface.SendLogToBI(UpdateSystem.Error_TransResFaild,string.Empty);
                 break;
             case RET_FAIL_REPAIR_RES:
                 retstr = Updatelanguage.GetStringByName("error_msg_repair_res_fail");
-                SelrifenSDKInterface.SendLogToBI(8002,string.Empty);
+                SelrifenSDKInterface.SendLogToBI(UpdateSystem.Error_RepairResFaild,string.Empty);
                 break;
 				
 			// Formatted with the size last reported through NoticeMustNeedDiskSpace, 400 until the
@@ -828,13 +828,13 @@ public class UIUpdateForm : MonoBehaviour
     }
 
     /// <summary>
-    /// Event 100000 is sent only when the SDK check returned state 1.
+    /// SDKInitSuccess is sent only when the SDK check returned state 1.
     /// </summary>
     void EnterGame()
     {
         if (_initSDKState == 1)
         {
-            SelrifenSDKInterface.SendLogToBI(100000,string.Empty);
+            SelrifenSDKInterface.SendLogToBI(UpdateSystem.SDKInitSuccess,string.Empty);
         }
         UpdateSystem.Instance.UpdateFinishedEnterGame();
     }
@@ -878,21 +878,21 @@ public class UIUpdateForm : MonoBehaviour
 
 
     /// <summary>
-    /// Success reports 5000 and installs the package at the path the library gives. Failure reports
-    /// 5001 and offers a full restart of the library or exit.
+    /// Success reports DownloadClientSuccess and installs the package at the path the library gives.
+    /// Failure reports Error_DownloadClientFaild and offers a full restart of the library or exit.
     /// </summary>
     void OnClientDownloadFinish(bool success)
     {
         if (success)
         {
-            SelrifenSDKInterface.SendLogToBI(5000,string.Empty);
+            SelrifenSDKInterface.SendLogToBI(UpdateSystem.DownloadClientSuccess,string.Empty);
 
 			string _apkpath = (string)GameStart.Instance.AssemblyCallFun("GetApkPath",null);
             HardwareManager.DeviceInfo.InstallApp(_apkpath);
         }
         else
         {
-            SelrifenSDKInterface.SendLogToBI(5001,string.Empty);
+            SelrifenSDKInterface.SendLogToBI(UpdateSystem.Error_DownloadClientFaild,string.Empty);
             UIMsgBoxForm.Open(Updatelanguage.GetStringByName("error_msg_downloadclient_fail"), Updatelanguage.GetStringByName("retry"), Updatelanguage.GetStringByName("exit"), delegate ()
             {
                 GameStart.Instance.AssemblyCallFun("Restart",null);
@@ -946,11 +946,11 @@ public class UIUpdateForm : MonoBehaviour
 
 			if (isClient)
 			{
-			    SelrifenSDKInterface.SendLogToBI(5002,string.Empty);
+			    SelrifenSDKInterface.SendLogToBI(UpdateSystem.Error_UserCancelDownloadClient,string.Empty);
 			}
 			else
 			{
-			    SelrifenSDKInterface.SendLogToBI(8001,string.Empty);
+			    SelrifenSDKInterface.SendLogToBI(UpdateSystem.Error_UserCancelUpdateRes,string.Empty);
 			}
         	Application.Quit();
         });
@@ -995,31 +995,31 @@ public class UIUpdateForm : MonoBehaviour
     /// <summary>
     /// Event codes group by step: 2xxx transfer, 3xxx local xml, 4xxx remote xml, 6xxx map file,
     /// 7xxx check, 8xxx repair, with x000 sent when the step begins. The client download reports
-    /// 5000 or 5001 in OnClientDownloadFinish instead.
+    /// its result in OnClientDownloadFinish instead.
     /// </summary>
     void UpdateFlowToBI(FlowEnumCopy curFlow)
     {
         switch ((FlowEnumCopy)curFlow)
         {
             case FlowEnumCopy.Flow1TransResource:
-                SelrifenSDKInterface.SendLogToBI(2000,string.Empty);
+                SelrifenSDKInterface.SendLogToBI(UpdateSystem.TransResSuccess,string.Empty);
                 break;
             case FlowEnumCopy.Flow2LocalXml:
-                SelrifenSDKInterface.SendLogToBI(3000,string.Empty);
+                SelrifenSDKInterface.SendLogToBI(UpdateSystem.ParseLocalXmlSuccess,string.Empty);
                 break;
             case FlowEnumCopy.Flow3RemoteXml:
-                SelrifenSDKInterface.SendLogToBI(4000,string.Empty);
+                SelrifenSDKInterface.SendLogToBI(UpdateSystem.RemoteXmlFlowSuccess,string.Empty);
                 break;
             case FlowEnumCopy.Flow4DownloadClient:
                 break;
             case FlowEnumCopy.Flow7ExDownloadMapFile:
-                SelrifenSDKInterface.SendLogToBI(6000,string.Empty);
+                SelrifenSDKInterface.SendLogToBI(UpdateSystem.MapFileFlowSuccess,string.Empty);
                 break;
             case FlowEnumCopy.Flow8ExCheckResource:
-                SelrifenSDKInterface.SendLogToBI(7000,string.Empty);
+                SelrifenSDKInterface.SendLogToBI(UpdateSystem.CheckUpdateFileSuccess,string.Empty);
                 break;
             case FlowEnumCopy.Flow9RepairResource:
-                SelrifenSDKInterface.SendLogToBI(8000,string.Empty);
+                SelrifenSDKInterface.SendLogToBI(UpdateSystem.DownloadUpdateFileSuccess,string.Empty);
                 break;
             default:
                 break;
