@@ -66,8 +66,7 @@ public class SceneVFXRoot : MonoBehaviour
     {
         if (maxParticles > 1)
         {
-            int newMax = Mathf.Clamp((int)(density * maxParticles), SceneVFXRoot.GlobalMinParticles, maxParticles);
-            return newMax;
+            return Mathf.Clamp((int)(density * maxParticles), GlobalMinParticles, maxParticles);
         }
         return maxParticles;
     }

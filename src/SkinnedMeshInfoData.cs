@@ -37,8 +37,7 @@ public class SkinnedMeshInfoData : MonoBehaviourBinder
             {
                 long startPos = w.BaseStream.Position;
                 m_data.Save(w);
-                int wcount = (int)(w.BaseStream.Position - startPos);
-                return wcount;
+                return (int)(w.BaseStream.Position - startPos);
             }
             catch (System.Exception e)
             {

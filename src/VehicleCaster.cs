@@ -46,13 +46,11 @@ public class VehicleCaster : MonoBehaviour
     /// </summary>
     static bool GetHeightOnTerrain(float aX, float aZ, ref float aHeight,out Vector3 normal)
     {
-        Ray ray;
-        ray = new Ray();
+        Ray ray = new Ray();
         ray.origin = new Vector3(aX, 200f, aZ);
         ray.direction = Vector3.down;
         RaycastHit hit;
-        LayerMask mask = TerrainPath_Mask;
-        Physics.Raycast(ray, out hit, 1000f, mask);
+        Physics.Raycast(ray, out hit, 1000f, TerrainPath_Mask);
         if (hit.collider != null)
         {
             normal = hit.normal;

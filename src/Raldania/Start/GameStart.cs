@@ -25,16 +25,14 @@ namespace Raldania.Start
         {
             get
             {
-                string updatePath = string.Empty;
                 if (string.IsNullOrEmpty(_LocalSelrifenUpdatePath))
                 {
-                    updatePath = PersistentPath.persistentDataPath + "/StreamingAssets/SelrifenUpdate/SelrifenUpdate.bytes";
+                    return PersistentPath.persistentDataPath + "/StreamingAssets/SelrifenUpdate/SelrifenUpdate.bytes";
                 }
                 else
                 {
-                    updatePath = _LocalSelrifenUpdatePath;
+                    return _LocalSelrifenUpdatePath;
                 }
-                return updatePath;
             }
             set
             {
@@ -66,16 +64,14 @@ namespace Raldania.Start
         {
             get
             {
-                string remoteXmlPath = string.Empty;
                 if (string.IsNullOrEmpty(_RemoteXmlSavaPath))
                 {
-                    remoteXmlPath = PersistentPath.persistentDataPath + "/StreamingAssets/RemoteVersion.xml";
+                    return PersistentPath.persistentDataPath + "/StreamingAssets/RemoteVersion.xml";
                 }
                 else
                 {
-                    remoteXmlPath = _RemoteXmlSavaPath;
+                    return _RemoteXmlSavaPath;
                 }
-                return remoteXmlPath;
             }
             set
             {
@@ -200,7 +196,7 @@ namespace Raldania.Start
 
                 if (bgTex == null)
                 {
-                    bgTex = bgTex = UnityEngine.Resources.Load<UnityEngine.Texture>(LOGO_PATH);
+                    bgTex = UnityEngine.Resources.Load<UnityEngine.Texture>(LOGO_PATH);
                 }
             }
             else
@@ -301,7 +297,7 @@ namespace Raldania.Start
                 UIRoot _uiroot = obj.GetComponent<UIRoot>();
                 SetUIRoot(_uiroot);
                 yield return 1;
-                GameObject permissionObj = GameObject.Instantiate(obj) as GameObject;
+                GameObject permissionObj = GameObject.Instantiate(obj);
                 permissionObj.name = "Permissions";
                 Transform offsetTrans = NGUITools.FindChild(permissionObj.transform, "Offset");
                 UITexture bgTexture = NGUITools.FindChild(offsetTrans, "Texture").GetComponent<UITexture>();
@@ -414,9 +410,7 @@ namespace Raldania.Start
                             //查看是否下载更新文件
                             string updateUrl = string.Empty;
                             string updateMd5 = string.Empty;
-                            string imie = string.Empty;
-
-                            imie = Raldania.Common.Hardware.HardwareManager.DeviceInfo.GetPhoneImei();
+                            string imie = Raldania.Common.Hardware.HardwareManager.DeviceInfo.GetPhoneImei();
                             ULogFile.sharedInstance.Log("imei = {0}", imie);
                             SetUpdateDllUrlAndMd5(m_RemoteXmlSavaPath, imie, out updateUrl, out updateMd5);
 
@@ -509,8 +503,7 @@ namespace Raldania.Start
             // Also when the saved or downloaded library did not load.
             if (loadUpdateDllInApp || _updateInstance == null)
             {
-                string updateDllInApp = string.Empty;
-                updateDllInApp = Application.streamingAssetsPath + "/SelrifenUpdate/SelrifenUpdate.bytes";
+                string updateDllInApp = Application.streamingAssetsPath + "/SelrifenUpdate/SelrifenUpdate.bytes";
                 WWW wwwInApp = new WWW(updateDllInApp);
                 yield return wwwInApp;
                 if (!string.IsNullOrEmpty(wwwInApp.error) || wwwInApp.bytes == null || wwwInApp.bytes.Length == 0)
@@ -564,7 +557,7 @@ namespace Raldania.Start
                 _localizeDefultLanguage = ParseXmlNode(temEle, DEFAULT_LANGUAGE);
 
                 string _downloaderMarkStr = ParseXmlNode(temEle, DOWNLOADER_MARK);
-                _downloaderMark = _downloaderMarkStr.Equals("true") ? true : false;
+                _downloaderMark = _downloaderMarkStr.Equals("true");
                 
                 string _remoteXmlBackupCdnStr = ParseXmlNode(temEle, XML_BACKUP_CDN);
                 if (!string.IsNullOrEmpty(_remoteXmlBackupCdnStr))
@@ -645,7 +638,7 @@ namespace Raldania.Start
         void DynamicLoadSelrifenUpdate(string updatebytesPath)
         {
             FileStream updateDllFile = new FileStream(updatebytesPath, FileMode.Open);
-            long updateDllFileLen = (long)updateDllFile.Length;
+            long updateDllFileLen = updateDllFile.Length;
             byte[] updateFile = new byte[updateDllFileLen];
             updateDllFile.Read(updateFile, 0, updateFile.Length);
             updateDllFile.Close();
@@ -653,7 +646,7 @@ namespace Raldania.Start
             if (UnityEngine.Debug.isDebugBuild && File.Exists(m_LocalSelrifenUpdateMdbPath))
             {
                 FileStream updateMdbFile = new FileStream(m_LocalSelrifenUpdateMdbPath, FileMode.Open);
-                long updateMdbFileLen = (long)updateMdbFile.Length;
+                long updateMdbFileLen = updateMdbFile.Length;
                 updateMdb = new byte[updateMdbFileLen];
                 updateMdbFile.Read(updateMdb, 0, updateMdb.Length);
                 updateMdbFile.Close();

@@ -335,8 +335,7 @@ public class UIUpdateForm : MonoBehaviour
     /// </summary>
     public void StartUpdate()
     {
-        bool running = false;
-        running =  (bool)GameStart.Instance.AssemblyCallFun("Running",null);
+        bool running = (bool)GameStart.Instance.AssemblyCallFun("Running",null);
         
         // Retry paths call this again; while the library reports a running update, a second start
         // is ignored.
@@ -347,8 +346,7 @@ public class UIUpdateForm : MonoBehaviour
         string localXmlPath = s_localXmlAbsPath;
         string storeDir = s_storePath;
 
-        string imeiOrMacOrIdfa = string.Empty;
-        imeiOrMacOrIdfa = HardwareManager.DeviceInfo.GetPhoneImei();
+        string imeiOrMacOrIdfa = HardwareManager.DeviceInfo.GetPhoneImei();
 
         int freeSpace = (int)HardwareManager.DiskInfo.GetFreeDiskspace();
 
@@ -525,8 +523,7 @@ public class UIUpdateForm : MonoBehaviour
         {
             _perSecondTimer = 0.0f;
         }
-		bool running = false;
-		running =  (bool)GameStart.Instance.AssemblyCallFun("Running",null);
+		bool running = (bool)GameStart.Instance.AssemblyCallFun("Running",null);
 		if(running){
 			refreshProgress();
 		}else{
@@ -552,8 +549,7 @@ public class UIUpdateForm : MonoBehaviour
         _AppVer.text = string.Format(Updatelanguage.GetStringByName("client_version"), _clientVersion);
         _ResVer.text = string.Format(Updatelanguage.GetStringByName("res_version"), _resVersion);
 
-        bool pflowStatus = false;
-		pflowStatus =  (bool)GameStart.Instance.AssemblyCallFun("CurrentFlowIsEmtpy",null);
+        bool pflowStatus = (bool)GameStart.Instance.AssemblyCallFun("CurrentFlowIsEmtpy",null);
         // With no current flow only the version labels are refreshed; the step label is left
         // unchanged.
         if(pflowStatus){
@@ -577,8 +573,7 @@ public class UIUpdateForm : MonoBehaviour
             case FlowEnumCopy.Flow3RemoteXml:
                 break;
             case FlowEnumCopy.Flow4DownloadClient:
-                string clientVer =string.Empty;
-                clientVer = (string)GameStart.Instance.AssemblyCallFun("GetRemoteAppVersion",null);
+                string clientVer = (string)GameStart.Instance.AssemblyCallFun("GetRemoteAppVersion",null);
                 str = Updatelanguage.GetStringByName("update_client_ver") + clientVer;
                 break;
             case FlowEnumCopy.Flow7ExDownloadMapFile:
@@ -588,8 +583,7 @@ public class UIUpdateForm : MonoBehaviour
                 str = Updatelanguage.GetStringByName("check_res");
                 break;
             case FlowEnumCopy.Flow9RepairResource:
-                string remoteResVer = string.Empty;
-                remoteResVer = (string)GameStart.Instance.AssemblyCallFun("GetRemoteResVersion",null);
+                string remoteResVer = (string)GameStart.Instance.AssemblyCallFun("GetRemoteResVersion",null);
                 str = string.Format(Updatelanguage.GetStringByName("res_update"), remoteResVer);
                 break;
             default:
@@ -606,15 +600,14 @@ public class UIUpdateForm : MonoBehaviour
         int total = 0;
         int progress = 0;
         bool getDownloadSpeed = false;
-        bool emptyFlowStatus = false;
-        emptyFlowStatus = (bool)GameStart.Instance.AssemblyCallFun("CurrentFlowIsEmtpy",null);
+        bool emptyFlowStatus = (bool)GameStart.Instance.AssemblyCallFun("CurrentFlowIsEmtpy",null);
         if(emptyFlowStatus)
         {
             return;
         }
 		// During the resource transfer with native unzip, total and progress are zip entry counts
 		// set by UncompressZip, not bytes, so no speed is shown.
-		if (_use_C_uncompress && (int)flowType == (int)FlowEnumCopy.Flow1TransResource)
+		if (_use_C_uncompress && flowType == FlowEnumCopy.Flow1TransResource)
 		{
 			total = _c_UncompressTotal;
 			progress = _c_UncompressProgress;
@@ -670,15 +663,14 @@ public class UIUpdateForm : MonoBehaviour
     /// </summary>
     public static void SetGameLauncherRealyProgress(float progressValue)
     {
-        _Progress.value = (progressValue);
-        _PercentageLabel.text = string.Format("{0:F1}%", (progressValue * 100.0f));
+        _Progress.value = progressValue;
+        _PercentageLabel.text = string.Format("{0:F1}%", progressValue * 100.0f);
     }
 
     void RefreshPreloadProgress()
     {
 		
-		bool flag = false;
-		flag = (bool)GameStart.Instance.AssemblyCallFun("ShowPreloadPregress",null);
+		bool flag = (bool)GameStart.Instance.AssemblyCallFun("ShowPreloadPregress",null);
 		if(!flag){
 			return;
 		}
@@ -691,9 +683,7 @@ public class UIUpdateForm : MonoBehaviour
                 _progress = 60.0f;
             }
 
-			float  count = 0.0f;
-			count =  (float)GameStart.Instance.AssemblyCallFun("GetPreloadTotal",null);
-			_total  = count;
+			_total = (float)GameStart.Instance.AssemblyCallFun("GetPreloadTotal",null);
         }
         else
         {
@@ -702,8 +692,7 @@ public class UIUpdateForm : MonoBehaviour
                 _progress = 60.0f;
             }
 
-            int count = 0;
-			count = (int)GameStart.Instance.AssemblyCallFun("GetPreloadedCount",null);
+            int count = (int)GameStart.Instance.AssemblyCallFun("GetPreloadedCount",null);
 
             _progress += (count / _total) * 40.0f;
         }
@@ -926,8 +915,7 @@ public class UIUpdateForm : MonoBehaviour
 			// When the downloader mark is on and the library reports transferred resources, the
 			// prompt uses the extra-resources wording instead.
 			if(downloaderBot){
-				bool _transRes = false;
-                _transRes = (bool)GameStart.Instance.AssemblyCallFun("IsTransRes",null);
+				bool _transRes = (bool)GameStart.Instance.AssemblyCallFun("IsTransRes",null);
 				if(_transRes){
 					msgStr = string.Format(Updatelanguage.GetStringByName("need_download_extran_res_size"), unitStr);
 				}
@@ -999,7 +987,7 @@ public class UIUpdateForm : MonoBehaviour
     /// </summary>
     void UpdateFlowToBI(FlowEnumCopy curFlow)
     {
-        switch ((FlowEnumCopy)curFlow)
+        switch (curFlow)
         {
             case FlowEnumCopy.Flow1TransResource:
                 SelrifenSDKInterface.SendLogToBI(UpdateSystem.TransResSuccess,string.Empty);
@@ -1044,8 +1032,7 @@ public class UIUpdateForm : MonoBehaviour
             return null;
         }
 
-        T t = transform.GetComponent<T>();
-        return t;
+        return transform.GetComponent<T>();
     }
     #endregion
 }

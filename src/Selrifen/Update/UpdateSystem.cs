@@ -159,9 +159,7 @@ namespace Selrifen.Update
         // 获得MD5码.
         private Dictionary<string, string> GetMd5InAppBundles()
         {
-            Dictionary<string, string> MD5Dict = null;
-            MD5Dict = (Dictionary<string, string>)Raldania.Start.GameStart.Instance.AssemblyCallFun("GetMd5InAppBundles", null);
-            return MD5Dict;
+            return (Dictionary<string, string>)Raldania.Start.GameStart.Instance.AssemblyCallFun("GetMd5InAppBundles", null);
         }
 
         private object[] _reservedInfo = null;
