@@ -59,23 +59,23 @@ namespace Raldania.Start
             }
         }
         string m_LocalXmlPathInPackage = Application.streamingAssetsPath + "/LocalVersion.xml";
-        string _RemoteXmlSavaPath = string.Empty;
-        string m_RemoteXmlSavaPath
+        string _RemoteXmlSavePath = string.Empty;
+        string m_RemoteXmlSavePath
         {
             get
             {
-                if (string.IsNullOrEmpty(_RemoteXmlSavaPath))
+                if (string.IsNullOrEmpty(_RemoteXmlSavePath))
                 {
                     return PersistentPath.persistentDataPath + "/StreamingAssets/RemoteVersion.xml";
                 }
                 else
                 {
-                    return _RemoteXmlSavaPath;
+                    return _RemoteXmlSavePath;
                 }
             }
             set
             {
-                _RemoteXmlSavaPath = value;
+                _RemoteXmlSavePath = value;
             }
         }
         // 渠道打包分割downloader downloader为true 外网和内网包都下载资源 false: 外包不下载需要重启 内包下载资源
@@ -356,7 +356,7 @@ namespace Raldania.Start
                     }
                     else
                     {
-                        bool dowmloadRemoteXmlSuccess = false;
+                        bool downloadRemoteXmlSuccess = false;
                         WWW wwwRemote = null;
                         if (_remoteXmlBackupCdn != null)
                         {
@@ -374,7 +374,7 @@ namespace Raldania.Start
                                     }
                                     else
                                     {
-                                        dowmloadRemoteXmlSuccess = true;
+                                        downloadRemoteXmlSuccess = true;
                                         break;
                                     }
                                 }
@@ -392,34 +392,34 @@ namespace Raldania.Start
                                 }
                                 else
                                 {
-                                    dowmloadRemoteXmlSuccess = true;
+                                    downloadRemoteXmlSuccess = true;
                                 }
                             }
                         }
 
-                        if (!dowmloadRemoteXmlSuccess)
+                        if (!downloadRemoteXmlSuccess)
                         {
                             loadUpdateDllInApp = true;
                         }
                         else
                         {
-                            if (SaveFile(m_RemoteXmlSavaPath, wwwRemote.bytes))
+                            if (SaveFile(m_RemoteXmlSavePath, wwwRemote.bytes))
                             {
                                 AreadyDownloadRemoteXml = true;
                             }
                             //查看是否下载更新文件
                             string updateUrl = string.Empty;
                             string updateMd5 = string.Empty;
-                            string imie = Raldania.Common.Hardware.HardwareManager.DeviceInfo.GetPhoneImei();
-                            ULogFile.sharedInstance.Log("imei = {0}", imie);
-                            SetUpdateDllUrlAndMd5(m_RemoteXmlSavaPath, imie, out updateUrl, out updateMd5);
+                            string imei = Raldania.Common.Hardware.HardwareManager.DeviceInfo.GetPhoneImei();
+                            ULogFile.sharedInstance.Log("imei = {0}", imei);
+                            SetUpdateDllUrlAndMd5(m_RemoteXmlSavePath, imei, out updateUrl, out updateMd5);
 
                             if (!System.IO.File.Exists(m_LocalSelrifenUpdatePath))
                             {
                                 string updateDllInApp = Application.streamingAssetsPath + "/SelrifenUpdate/SelrifenUpdate.bytes";
-                                WWW wwwLoadUpdateDallInapp = new WWW(updateDllInApp);
-                                yield return wwwLoadUpdateDallInapp;
-                                if (wwwLoadUpdateDallInapp.isDone && string.IsNullOrEmpty(wwwLoadUpdateDallInapp.error) && SaveFile(m_LocalSelrifenUpdatePath, wwwLoadUpdateDallInapp.bytes))
+                                WWW wwwLoadUpdateDllInApp = new WWW(updateDllInApp);
+                                yield return wwwLoadUpdateDllInApp;
+                                if (wwwLoadUpdateDllInApp.isDone && string.IsNullOrEmpty(wwwLoadUpdateDllInApp.error) && SaveFile(m_LocalSelrifenUpdatePath, wwwLoadUpdateDllInApp.bytes))
                                 {
                                     UDebug.Print("unzip update dll to sdc");
                                 }
@@ -588,7 +588,7 @@ namespace Raldania.Start
             }
         }
 
-        void SetUpdateDllUrlAndMd5(string path, string imie, out string updateUrl, out string updateMd5)
+        void SetUpdateDllUrlAndMd5(string path, string imei, out string updateUrl, out string updateMd5)
         {
             updateUrl = string.Empty;
             updateMd5 = string.Empty;
@@ -606,7 +606,7 @@ namespace Raldania.Start
                 for (int i = 0; deviceList != null && i < deviceList.Length; i++)
                 {
                     if (deviceList[i] == null) continue;
-                    if (!string.IsNullOrEmpty(imie) && imie.Equals(deviceList[i].Text))
+                    if (!string.IsNullOrEmpty(imei) && imei.Equals(deviceList[i].Text))
                     {
                         //存在在清单列表里边
                         isdevicelist = true;

@@ -326,7 +326,7 @@ public class UIUpdateForm : MonoBehaviour
 
     }
     
-    bool downloaderBot = false;
+    bool downloaderMark = false;
 
     /// <summary>
     /// Order matters here: logging, the unzip and MD5 hooks, Initialize and every callback reach
@@ -351,7 +351,7 @@ public class UIUpdateForm : MonoBehaviour
         int freeSpace = (int)HardwareManager.DiskInfo.GetFreeDiskspace();
 
         #region update arguments
-        downloaderBot = GameStart.Instance.DownloaderMark;
+        downloaderMark = GameStart.Instance.DownloaderMark;
         int unComPressSize = GameStart.Instance.AssetUnCompressSize;
         int diskCacheSize = GameStart.Instance.BundleDiskCacheSize;
         bool areadyDownloadRemoteXml = GameStart.Instance.AreadyDownloadRemoteXml;
@@ -399,7 +399,7 @@ public class UIUpdateForm : MonoBehaviour
         #endregion
 
         GameStart.Instance.AssemblyCallFun("Initialize",args);
-        GameStart.Instance.AssemblyCallFun("SetDownloaderMark",new object[]{downloaderBot});
+        GameStart.Instance.AssemblyCallFun("SetDownloaderMark",new object[]{downloaderMark});
 
         Action<int> flowType = SetUpdateFlow;
 		GameStart.Instance.AssemblyCallFun("SetUpdateFlowCallBack",new object[]{flowType});
@@ -443,8 +443,8 @@ public class UIUpdateForm : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Runs the native unzip twice. The first pass counts the zip entries into mo[2] without
-	/// progress callbacks, so the bar has a total. The second runs only when the first returned 0
+	/// Runs the native unzip twice. The first pass counts the zip entries into countResult[2]
+	/// without progress callbacks, so the bar has a total. The second runs only when the first returned 0
 	/// and reports each entry through SetUncompressZipProgress. Only entries under "assets"
 	/// matching the bin or AssetBundles patterns are taken. The first element of the result is the
 	/// error code, 0 meaning success; a call that gives no result returns -1.
@@ -454,7 +454,7 @@ public class UIUpdateForm : MonoBehaviour
 		Action<string, int> progressUpdateFun = SetUncompressZipProgress;
 		int error = 0;
 
-		var mo = Common.Utils.RflxStaticCall("FGDKit.NativeCore.UnzipHelper","Unzip",new object[]{srcPath, outRootPath, 		new string[]{"assets"}, 	// Unzip entry's path should be started with this path
+		var countResult = Common.Utils.RflxStaticCall("FGDKit.NativeCore.UnzipHelper","Unzip",new object[]{srcPath, outRootPath, 		new string[]{"assets"}, 	// Unzip entry's path should be started with this path
 			new string[]{"assets/bin/*", "assets/AssetBundles/*.ab"}, // Unzip entry path patterns.
 			null,	// Unzip entries except these value
 			null, // Not callback each entry progress		
@@ -463,18 +463,18 @@ public class UIUpdateForm : MonoBehaviour
 			true,	// Compute total zip entries
 			false,  // Compute uncompress size
 			},"Assembly-CSharp-firstpass") as int[];
-		if (mo != null)
+		if (countResult != null)
 		{
-			Common.UDebug.Print("error: {0}", mo[0]);
+			Common.UDebug.Print("error: {0}", countResult[0]);
 			
 		}
 		
-		error = mo != null ? mo[0] : -1;
+		error = countResult != null ? countResult[0] : -1;
 		if (error == 0)
 		{
-			_c_UncompressTotal = mo[2];
+			_c_UncompressTotal = countResult[2];
 			
-			int[] moperror = Common.Utils.RflxStaticCall("FGDKit.NativeCore.UnzipHelper","Unzip",new object[]{srcPath, outRootPath, 		new string[]{"assets"}, 	// Unzip entry's path should be started with this path
+			int[] unzipResult = Common.Utils.RflxStaticCall("FGDKit.NativeCore.UnzipHelper","Unzip",new object[]{srcPath, outRootPath, 		new string[]{"assets"}, 	// Unzip entry's path should be started with this path
 				new string[]{"assets/bin/*", "assets/AssetBundles/*.ab"}, // Unzip entry path patterns.
 				null,   // Unzip entries except these value
 				progressUpdateFun, // Callback each entry progress
@@ -483,13 +483,13 @@ public class UIUpdateForm : MonoBehaviour
 				false,  // Not Compute total zip entries
 				false,  // Not Compute uncompress size
 		},"Assembly-CSharp-firstpass") as int[];
-			if (moperror != null)
+			if (unzipResult != null)
 			{
-				Common.UDebug.Print("error: {0}", moperror[0]);
-				Common.UDebug.Print("total wrote: {0}", moperror[3]);
+				Common.UDebug.Print("error: {0}", unzipResult[0]);
+				Common.UDebug.Print("total wrote: {0}", unzipResult[3]);
 			}
 			
-			error = moperror != null ? moperror[0] : -1;
+			error = unzipResult != null ? unzipResult[0] : -1;
 		}
 		return error;
 	}
@@ -648,9 +648,9 @@ public class UIUpdateForm : MonoBehaviour
 
         // A total of zero or less shows 0% instead of dividing. For example, 250 of 1000 gives
         // 0.25, shown as "25.0%".
-        float percatage = (total <= 0) ? 0 : (float)progress / total;
+        float percentage = (total <= 0) ? 0 : (float)progress / total;
 
-        setProgress(percatage, _speed, getDownloadSpeed);
+        setProgress(percentage, _speed, getDownloadSpeed);
     }
 
     float _total = 0.0f;
@@ -832,31 +832,31 @@ public class UIUpdateForm : MonoBehaviour
     /// Clamps to 0..1 before drawing, e.g. 1.2 shows "100.0%". Speed is shown only when useDownload
     /// is true. Does nothing until the bar has been found.
     /// </summary>
-    void setProgress(float percatage, int speed, bool useDownload = false)
+    void setProgress(float percentage, int speed, bool useDownload = false)
     {
         if (_Progress == null)
         {
             return;
         }
-        if (percatage > 1f)
+        if (percentage > 1f)
         {
-            percatage = 1f;
+            percentage = 1f;
         }
 
-        if (percatage < 0f)
+        if (percentage < 0f)
         {
-            percatage = 0f;
+            percentage = 0f;
         }
 
-        _Progress.value = percatage;
-        percatage *= 100f;
+        _Progress.value = percentage;
+        percentage *= 100f;
         if (useDownload)
         {
-            _PercentageLabel.text = string.Format("{0:F1}% ({1}/s)", percatage, UpdateSystem.Instance.GetUnitBySize(speed));
+            _PercentageLabel.text = string.Format("{0:F1}% ({1}/s)", percentage, UpdateSystem.Instance.GetUnitBySize(speed));
         }
         else
         {
-            _PercentageLabel.text = string.Format("{0:F1}%", percatage);
+            _PercentageLabel.text = string.Format("{0:F1}%", percentage);
         }
     }
 
@@ -914,7 +914,7 @@ public class UIUpdateForm : MonoBehaviour
 			
 			// When the downloader mark is on and the library reports transferred resources, the
 			// prompt uses the extra-resources wording instead.
-			if(downloaderBot){
+			if(downloaderMark){
 				bool _transRes = (bool)GameStart.Instance.AssemblyCallFun("IsTransRes",null);
 				if(_transRes){
 					msgStr = string.Format(Updatelanguage.GetStringByName("need_download_extran_res_size"), unitStr);
@@ -961,7 +961,7 @@ public class UIUpdateForm : MonoBehaviour
     }
     #endregion
 
-    void C_Proress(int curCount, int totalCount)
+    void C_Progress(int curCount, int totalCount)
     {
         _c_UncompressProgress = curCount;
         _c_UncompressTotal = totalCount;

@@ -111,7 +111,7 @@ namespace Selrifen.Update
         /// it. Afterwards the base view starts only if bytes remain; otherwise the whole form is
         /// hidden.
         /// </summary>
-        private IEnumerator ChickOpenBaseUI()
+        private IEnumerator CheckOpenBaseUI()
         {
             while (true)
             {
@@ -142,7 +142,7 @@ namespace Selrifen.Update
             // Activated before StartCoroutine, since Unity cannot start a coroutine on an inactive
             // object. Deactivating the form later also stops the coroutine.
             this.gameObject.SetActive(true);
-            StartCoroutine(ChickOpenBaseUI());
+            StartCoroutine(CheckOpenBaseUI());
         }
 
         // 打开当前场景资源下载界面.
@@ -190,11 +190,11 @@ namespace Selrifen.Update
             {
                 var mask = NGUITools.FindChild(m_descPanelTrans, "Mask").gameObject;
                 var descLabel = NGUITools.FindChild(m_descPanelTrans, "Desc").GetComponent<UILabel>();
-                var ikownBtn = NGUITools.FindChild(m_descPanelTrans, "Button").gameObject;
-                var ikownLabel = NGUITools.FindChild(m_descPanelTrans, "Button/Label").GetComponent<UILabel>();
-                ikownLabel.text = Updatelanguage.GetStringByName("ikown");
+                var iknowBtn = NGUITools.FindChild(m_descPanelTrans, "Button").gameObject;
+                var iknowLabel = NGUITools.FindChild(m_descPanelTrans, "Button/Label").GetComponent<UILabel>();
+                iknowLabel.text = Updatelanguage.GetStringByName("ikown");
                 //暂时隐藏描述panel
-                UIEventListener.Get(ikownBtn).onClick = (_ikownBtn) => { m_descPanelTrans.gameObject.SetActive(false); };
+                UIEventListener.Get(iknowBtn).onClick = (_iknowBtn) => { m_descPanelTrans.gameObject.SetActive(false); };
                 if (m_progressType == ProgressType.BaseProgress)
                 {
                     descLabel.text = string.Format(Updatelanguage.GetStringByName("base_download_desc"), UpdateSystem.Instance.GetUnitBySize(m_baseTotalSize));
