@@ -13,7 +13,7 @@ namespace Selrifen.Update
     public class UpdateSystem
     {
         /// <summary>
-        /// The shown code only moves it forward: None, InitSuccess, AlreadyTriggerDownload.
+        /// Moves only forward: None, InitSuccess, AlreadyTriggerDownload.
         /// </summary>
         public enum BackDownloadState
         {
@@ -143,7 +143,7 @@ namespace Selrifen.Update
 
         private bool choose4GBackDownload = false;
         /// <summary>
-        /// Set by InitialBackDownload when it starts off Wi-Fi; the shown code never resets it.
+        /// Set by InitialBackDownload when it starts off Wi-Fi; nothing resets it.
         /// </summary>
         public bool Choose4GBackDownload
         {
